@@ -239,7 +239,15 @@ namespace UnattendInstaller {
             _pathes.Add(path);
         }
 
+        /// <summary>
+        /// Looks over the listed apps: Install All is enabled while one is supported
+        /// </summary>
         private void Analyse() {
+            if (_lstItems.Items.Count == 0) return;
+            int supported = _lstItems.Items.Cast<ListViewItem>().Count(item => item.SubItems[3].Text == "YES");
+            _btnInstall.Enabled = supported > 0;
+            lbl_info.Text = String.Format(@"{0} application(s) will be installed, {1} skipped.", supported,
+                _lstItems.Items.Count - supported);
         }
 
         #endregion
