@@ -124,8 +124,7 @@ namespace UnattendInstaller.Tests {
         /// </summary>
         private static FrmMain Open() {
             var form = new FrmMain();
-            typeof(FrmMain).GetField("_databasepath", BindingFlags.NonPublic | BindingFlags.Instance)
-                .SetValue(form, Path.Combine(_testDir, "Database.xml"));
+            Set(form, "_databasepath", Path.Combine(_testDir, "Database.xml"));
             form.Show();
             return form;
         }
@@ -136,7 +135,7 @@ namespace UnattendInstaller.Tests {
         private static void Browse(FrmMain form, params string[] paths) {
             if (!Get<bool>(form, "_isinitiated")) {
                 Call(form, "Createcomps");
-                typeof(FrmMain).GetField("_isinitiated", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, true);
+                Set(form, "_isinitiated", true);
             }
             foreach (string path in paths) {
                 Call(form, "AddApp", path);
@@ -146,6 +145,10 @@ namespace UnattendInstaller.Tests {
 
         private static T Get<T>(FrmMain form, string name) {
             return (T)typeof(FrmMain).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+        }
+
+        private static void Set(FrmMain form, string name, object value) {
+            typeof(FrmMain).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, value);
         }
 
         private static void Call(FrmMain form, string name, params object[] args) {
