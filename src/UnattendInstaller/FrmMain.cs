@@ -480,7 +480,7 @@ namespace UnattendInstaller {
                 MessageBox.Show(ex.Message + Environment.NewLine + ((Params) data).Path, @"Error");
             } finally {
                 _isBusy = false;
-                Install();
+                Invoke(new MethodInvoker(Install)); // next one, from the UI Thread
             }
         }
 

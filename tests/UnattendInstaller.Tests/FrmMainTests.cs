@@ -83,6 +83,8 @@ namespace UnattendInstaller.Tests {
                 Browse(form, gone, sevenZip, text, adobe);
                 File.Delete(gone);
                 Button install = Get<Button>(form, "_btnInstall");
+                var writers = new List<Thread>();
+                Get<Label>(form, "lbl_info").TextChanged += (sender, e) => writers.Add(Thread.CurrentThread);
                 List<string> boxes = WithBoxesClosed(() => {
                     install.PerformClick();
                     Pump(() => install.Text == "Exit");
@@ -96,6 +98,7 @@ namespace UnattendInstaller.Tests {
                 Assert.Equal("We Are DONE !", boxes[1]);
                 Assert.Equal("Done !", Get<Label>(form, "lbl_info").Text);
                 Assert.True(install.Enabled);
+                Assert.All(writers, writer => Assert.Same(Thread.CurrentThread, writer));
             }
         }
 
