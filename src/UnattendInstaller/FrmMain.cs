@@ -416,10 +416,10 @@ namespace UnattendInstaller {
         /// Generates Installaiton Q
         /// </summary>
         private void GenerateInstallationQ() {
-            foreach (object item in _lstItems.Items.Cast<object>().Where(item => ((ListViewItem)item).SubItems[3].Text.ToLower() == "yes")) {
-                var app = new App(((ListViewItem)item).SubItems[0].Text,
-                ((ListViewItem)item).SubItems[4].Text,
-                ((ListViewItem)item).SubItems[5].Text);
+            foreach (ListViewItem item in _lstItems.Items.Cast<ListViewItem>().Where(item => item.SubItems[3].Text.ToLower() == "yes")) {
+                var app = new App(item.SubItems[0].Text,
+                item.SubItems[4].Text,
+                item.SubItems[5].Text);
                 _InstallationQueue.Enqueue(app);
             }
         }
@@ -465,15 +465,15 @@ namespace UnattendInstaller {
                 }
                 if (InvokeRequired) { // invoke for UI Thread Call
                     Invoke(new MethodInvoker(() => {
-                        foreach (object item in _lstItems.Items.Cast<object>().Where(str => ((ListViewItem)str).SubItems[0].Text == ((Params)data).Name)) {
-                            ((ListViewItem)item).SubItems[2].Text = @"Done!"; // Mark Field as done
-                            ((ListViewItem)item).BackColor = Color.Green;
+                        foreach (ListViewItem item in _lstItems.Items.Cast<ListViewItem>().Where(item => item.SubItems[0].Text == ((Params)data).Name)) {
+                            item.SubItems[2].Text = @"Done!"; // Mark Field as done
+                            item.BackColor = Color.Green;
                         }
                     }));
                 } else { // If Normal Thread Call, no need for invoke!
-                    foreach (object item in _lstItems.Items.Cast<object>().Where(str => ((ListViewItem)str).SubItems[0].Text == ((Params)data).Name)) {
-                        ((ListViewItem)item).SubItems[2].Text = @"Done!"; // Mark Field as done
-                        ((ListViewItem)item).BackColor = Color.Green;
+                    foreach (ListViewItem item in _lstItems.Items.Cast<ListViewItem>().Where(item => item.SubItems[0].Text == ((Params)data).Name)) {
+                        item.SubItems[2].Text = @"Done!"; // Mark Field as done
+                        item.BackColor = Color.Green;
                     }
                 }
             } catch (Exception ex) {
