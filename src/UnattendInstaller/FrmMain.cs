@@ -199,8 +199,7 @@ namespace UnattendInstaller {
                         lvSoftware.SubItems.Add("YES");
                         lvSoftware.BackColor = Color.LightBlue;
                         lvSoftware.SubItems.Add(path);
-                        XName attributName = "InstallerArguments";
-                        XAttribute attribute = element.Attribute(attributName);
+                        XAttribute attribute = element.Attribute("InstallerArguments");
                         lvSoftware.SubItems.Add(attribute != null ? attribute.Value : "UNKNOWN");
                         flag = true;
                         break;
@@ -210,8 +209,7 @@ namespace UnattendInstaller {
                             lvSoftware.SubItems.Add("YES");
                             lvSoftware.BackColor = Color.LightBlue;
                             lvSoftware.SubItems.Add(path);
-                            XName attributName = "InstallerArguments";
-                            XAttribute attribute = element.Attribute(attributName);
+                            XAttribute attribute = element.Attribute("InstallerArguments");
                             lvSoftware.SubItems.Add(attribute != null ? attribute.Value : "UNKNOWN");
                             flag = true;
                             break;
