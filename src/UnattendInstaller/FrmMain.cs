@@ -192,7 +192,7 @@ namespace UnattendInstaller {
             if (!string.IsNullOrEmpty(fileDesc.FileDescription)) {
                 var lvSoftware = new ListViewItem(fileDesc.FileDescription);
                 lvSoftware.SubItems.Add(fileDesc.FileVersion);
-                bool flag = false;
+                bool isKnown = false;
                 foreach (XElement element in database) {
                     if (fileDesc.FileDescription.ToLower().Contains(element.Value.ToLower())) {
                         lvSoftware.SubItems.Add("Pending");
@@ -201,7 +201,7 @@ namespace UnattendInstaller {
                         lvSoftware.SubItems.Add(path);
                         XAttribute attribute = element.Attribute("InstallerArguments");
                         lvSoftware.SubItems.Add(attribute != null ? attribute.Value : "UNKNOWN");
-                        flag = true;
+                        isKnown = true;
                         break;
                     } else if (fileDesc.FileDescription.Contains("®")) {
                         if (fileDesc.FileDescription.Replace("®", "").ToLower().Contains(element.Value.ToLower())) {
@@ -211,12 +211,12 @@ namespace UnattendInstaller {
                             lvSoftware.SubItems.Add(path);
                             XAttribute attribute = element.Attribute("InstallerArguments");
                             lvSoftware.SubItems.Add(attribute != null ? attribute.Value : "UNKNOWN");
-                            flag = true;
+                            isKnown = true;
                             break;
                         }
                     }
                 }
-                if (!flag) {
+                if (!isKnown) {
                     lvSoftware.SubItems.Add("Skipped");
                     lvSoftware.SubItems.Add("NO");
                     lvSoftware.BackColor = Color.LightSalmon;
