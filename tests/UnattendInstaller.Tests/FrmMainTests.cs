@@ -12,7 +12,7 @@ using Xunit;
 
 namespace UnattendInstaller.Tests {
     /// <summary>
-    /// The jobs of the main form, as its events run them.
+    /// What the main form does, as its events run it.
     /// </summary>
     public class FrmMainTests {
         private static readonly string _testDir = Path.GetDirectoryName(new Uri(typeof(FrmMainTests).Assembly.CodeBase).LocalPath);
